@@ -172,7 +172,7 @@ namespace TheLocust
             PlayVoice("tilt", 1f);
         }
 
-        public void PlayVoice(string key, float vol)
+        public void PlayVoice(string key, float vol = 1f)
         {
             var c = LocustAssets.Random(key);
             if (c != null) _voice.PlayOneShot(c, vol * Plugin.Volume.Value);

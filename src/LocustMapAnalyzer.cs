@@ -172,7 +172,7 @@ internal static class LocustMapAnalyzer
                         {
                             // Nothing is taken if the Sounds field is absent or not an AudioClip
                             // array.
-                            var clips = AccessTools.Traverse(v).Field("Sounds").GetValue() as AudioClip[];
+                            var clips = Traverse.Create(v).Field("Sounds").GetValue() as AudioClip[];
                             if (clips != null) foreach (var ac2 in clips) Take(ac2, where);
                         }
                     }
@@ -205,7 +205,7 @@ internal static class LocustMapAnalyzer
     }
 
     /// 1 = hard dark, 0 = fully lit. Spot lights only count inside their cone.
-    private static float Dark(Vector3 p, List<Light> lights, int mask)
+    internal static float Dark(Vector3 p, List<Light> lights, int mask)
     {
         // Each visible light adds intensity × linear falloff: intensity 1 at three quarters of its
         // range adds 0.25, giving darkness 0.75; intensity 2 at half range already gives 0.
