@@ -26,8 +26,11 @@ var me = SemiFunc.PlayerAvatarLocal();
 var points = level.Points;
 int next = 0;
 float stuck = 0f;
+var dead = new System.Collections.Generic.HashSet<PlayerAvatar>();
 Host.Run(seconds, () =>
 {
+    foreach (var p in level.Players)
+        if (p.IsDead && dead.Add(p)) Console.WriteLine($"  (death) {p.playerName} was killed");
     // Walk at 1.6 m/s over walkable ground; a point not reached in 4 s is skipped.
     var t = me.transform;
     var to = points[next].transform.position - t.position;

@@ -210,7 +210,7 @@ internal static class LocustBanish
                 // Zero until 0.8s, then eases in to 3.4 at 4.4s. For example, at t=2.6 the value
                 // is 0.5^2.2·3.4≈0.74.
                 float rise = Mathf.Pow(Mathf.Clamp01((t - 0.8f) / 3.6f), 2.2f) * 3.4f;
-                e.Sink = rise;
+                e.Sink = Mathf.Max(e.Sink, rise); // once at 99, the burst below is not repeated
                 var body = e.transform.position;
                 for (int i = 0; i < chains.Count; i++)
                 {
