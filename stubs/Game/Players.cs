@@ -53,9 +53,6 @@ public class PlayerVoiceChat : MonoBehaviour
         ttsVoice = voice;
         mixerTTSSound = mixer;
     }
-
-    // Host side: how loud the player is talking (0..1).
-    public void SetLoudness(float loudness) => clipLoudness = loudness;
 }
 
 // One line said by a TTSVoice: text, voice number and where it was said.

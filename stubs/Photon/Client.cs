@@ -4,7 +4,6 @@ namespace ExitGames.Client.Photon;
 public struct SendOptions
 {
     public static readonly SendOptions SendReliable = new() { Reliability = true };
-    public static readonly SendOptions SendUnreliable = new() { Reliability = false };
 
     public bool Reliability;
 }

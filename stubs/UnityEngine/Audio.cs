@@ -39,13 +39,6 @@ public class AudioClip : Object
         return true;
     }
 
-    public bool GetData(float[] data, int offsetSamples)
-    {
-        long at = (long)offsetSamples * channels;
-        if (data == null || at < 0 || at > _data.Length) return false;
-        Array.Copy(_data, at, data, 0, Math.Min(data.Length, _data.Length - at));
-        return true;
-    }
 }
 
 public record struct SoundPlay(AudioClip Clip, Vector3 Position, float Volume, float Pitch, float Time);

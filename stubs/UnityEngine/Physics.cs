@@ -359,7 +359,6 @@ public class HingeJoint : Component
     public Vector3 anchor { get; set; }
     public bool useLimits { get; set; }
     public JointLimits limits { get; set; }
-    public Rigidbody connectedBody { get; set; }
     public float angle => _angle;
 
     // The pose when the joint was first simulated; the body is placed from it each step.

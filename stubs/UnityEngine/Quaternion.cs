@@ -49,21 +49,6 @@ public struct Quaternion
         AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
     public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
 
-    public Vector3 eulerAngles
-    {
-        get
-        {
-            // With M = Ry * Rx * Rz: M12 = -sin x, (M10, M11) ~ (sin z, cos z), (M02, M22) ~ (sin y, cos y).
-            Matrix4x4 m = Matrix4x4.Rotate(this);
-            float cx = Mathf.Sqrt(m.m10 * m.m10 + m.m11 * m.m11), ex = Mathf.Atan2(-m.m12, cx), ey, ez;
-            if (cx > 1e-6f) { ey = Mathf.Atan2(m.m02, m.m22); ez = Mathf.Atan2(m.m10, m.m11); }
-            else { ey = Mathf.Atan2(-m.m20, m.m00); ez = 0f; } // gimbal lock: z folds into y
-            return new Vector3(Wrap(ex * Mathf.Rad2Deg), Wrap(ey * Mathf.Rad2Deg), Wrap(ez * Mathf.Rad2Deg));
-        }
-        set => this = Euler(value);
-    }
-    static float Wrap(float a) { a = Mathf.Repeat(a, 360f); return a >= 360f ? 0f : a; }
-
     // Turns z toward forward and y as close to up as possible; zero forward gives identity.
     public static Quaternion LookRotation(Vector3 forward, Vector3 up)
     {
@@ -200,62 +185,6 @@ public struct Matrix4x4
         };
     }
 
-    // Translation * rotation * scale: scales first, then rotates, then moves.
-    public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
-    {
-        var m = Rotate(q);
-        m.m00 *= s.x; m.m10 *= s.x; m.m20 *= s.x;
-        m.m01 *= s.y; m.m11 *= s.y; m.m21 *= s.y;
-        m.m02 *= s.z; m.m12 *= s.z; m.m22 *= s.z;
-        m.m03 = pos.x; m.m13 = pos.y; m.m23 = pos.z;
-        return m;
-    }
-
-    // General inverse by Gauss-Jordan elimination with partial pivoting; a singular matrix gives zero.
-    public Matrix4x4 inverse
-    {
-        get
-        {
-            var a = new double[4, 8];
-            for (int r = 0; r < 4; r++)
-                for (int c = 0; c < 4; c++) { a[r, c] = this[r, c]; a[r, c + 4] = r == c ? 1 : 0; }
-            for (int c = 0; c < 4; c++)
-            {
-                int p = c;
-                for (int r = c + 1; r < 4; r++) if (Math.Abs(a[r, c]) > Math.Abs(a[p, c])) p = r;
-                if (Math.Abs(a[p, c]) < 1e-12) return new Matrix4x4();
-                for (int k = 0; k < 8; k++) (a[c, k], a[p, k]) = (a[p, k], a[c, k]);
-                double d = a[c, c];
-                for (int k = 0; k < 8; k++) a[c, k] /= d;
-                for (int r = 0; r < 4; r++)
-                {
-                    if (r == c || a[r, c] == 0) continue;
-                    double f = a[r, c];
-                    for (int k = 0; k < 8; k++) a[r, k] -= f * a[c, k];
-                }
-            }
-            var m = new Matrix4x4();
-            for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) m[r, c] = (float)a[r, c + 4];
-            return m;
-        }
-    }
-
-    public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
-    {
-        var m = new Matrix4x4();
-        for (int r = 0; r < 4; r++)
-            for (int c = 0; c < 4; c++)
-                m[r, c] = a[r, 0] * b[0, c] + a[r, 1] * b[1, c] + a[r, 2] * b[2, c] + a[r, 3] * b[3, c];
-        return m;
-    }
-
-    // Full projective transform (divides by w).
-    public Vector3 MultiplyPoint(Vector3 p)
-    {
-        Vector3 v = MultiplyPoint3x4(p);
-        float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-        return w != 0f && w != 1f ? v / w : v;
-    }
     public Vector3 MultiplyPoint3x4(Vector3 p) => new(
         m00 * p.x + m01 * p.y + m02 * p.z + m03,
         m10 * p.x + m11 * p.y + m12 * p.z + m13,

@@ -60,7 +60,6 @@ public class Mesh : Object
         _subMeshes[submesh] = Copy(tris);
     }
 
-    public int[] GetTriangles(int submesh) => Copy(_subMeshes[submesh]);
 
     public void RecalculateBounds()
     {
@@ -131,7 +130,6 @@ public class Material : Object
     public int renderQueue { get => _queue >= 0 ? _queue : shader.Queue; set => _queue = value; }
 
     public void SetFloat(string prop, float value) => _floats[prop] = value;
-    public float GetFloat(string prop) => _floats.TryGetValue(prop, out var f) ? f : 0f;
     public void SetColor(string prop, Color value) => _colors[prop] = value;
     public Color GetColor(string prop) =>
         _colors.TryGetValue(prop, out var c) ? c
@@ -300,7 +298,6 @@ public class LineRenderer : Renderer
     public LineTextureMode textureMode { get; set; }
     public int positionCount { get => _positions.Length; set => Array.Resize(ref _positions, Math.Max(0, value)); }
     public void SetPosition(int index, Vector3 position) => _positions[index] = position;
-    public Vector3 GetPosition(int index) => _positions[index];
 
     internal override void OnCloned() { base.OnCloned(); _positions = (Vector3[])_positions.Clone(); }
 }
@@ -318,7 +315,6 @@ public class Camera : Behaviour
     float? _aspect;
 
     public float fieldOfView { get; set; } = 60f; // vertical, degrees
-    public float nearClipPlane { get; set; } = 0.1f;
     public float aspect { get => _aspect ?? (float)Screen.width / Screen.height; set => _aspect = value; }
 
     public static Camera main
@@ -341,11 +337,6 @@ public class Camera : Behaviour
         return new Vector3(0.5f + l.x / (2f * half * aspect), 0.5f + l.y / (2f * half), l.z);
     }
 
-    public Vector3 WorldToScreenPoint(Vector3 position)
-    {
-        var v = WorldToViewportPoint(position);
-        return new Vector3(v.x * Screen.width, v.y * Screen.height, v.z);
-    }
 }
 
 public record struct GUIDraw(Rect Rect, Texture Texture, Color Color);
