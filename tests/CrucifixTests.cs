@@ -77,6 +77,9 @@ public class CrucifixTests
         var t0 = Time.time;
         Assert.True(World.RunUntil(() => World.Locust.Sink >= 99f, 6f));
         Assert.InRange(Time.time - t0, 4f, 5.2f);
+        // The gold nova (80 quads of 0.12) goes off once, not on every frame after 4.2 s.
+        Host.Run(0.5f);
+        Assert.Equal(80, Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Count(x => x.name == "LocustBurst" && x.localScale.x == 0.12f));
         var n = ManualLogSource.History.Count(x => x.Contains("appeared at"));
         World.Place(World.Me, new Vector3(3f, 0f, 4f), new Vector3(9f, 0f, 4f));
         Host.Run(10f);
