@@ -390,7 +390,7 @@ internal static class LocustAssets
             float[] times = Floats((int)samp["input"], out _), output = Floats((int)samp["output"], out _);
             // Tracks bind to bones by name, not by index. This lets them drive either the glTF
             // skeleton or the fallback skeleton.
-            string bone = (string)nodes[(int)ch["target"]["node"]]["name"];
+            string bone = (string)nodes[(int)ch["target"]["node"]]["name"] ?? "node" + (int)ch["target"]["node"];
             var track = new LocustClip.Track { Bone = bone, Rotation = path == "rotation", Times = times };
             int n = times.Length;
             if (track.Rotation)
@@ -441,9 +441,9 @@ internal static class LocustAssets
                 part.GetComponent<Renderer>().sharedMaterial = mat;
                 part.transform.SetParent(bone, false);
                 part.transform.localScale = scale;
-                // The part hangs below bones placed downward from their parent and stands above
-                // the others. For example, an arm part with scale.y 0.36 sits at -0.36.
-                part.transform.localPosition = new Vector3(0, -scale.y, 0) * (local.y < 0 ? 1 : -1);
+                // The part hangs below bones placed level with or downward from their parent and
+                // stands above the others. For example, an arm part with scale.y 0.36 sits at -0.36.
+                part.transform.localPosition = new Vector3(0, -scale.y, 0) * (local.y <= 0 ? 1 : -1);
             }
             return bone;
         }
