@@ -567,8 +567,8 @@ internal sealed class LocustDirector : MonoBehaviour
         TrackPlayers(players, pos, dt);
         var distXZ = Vector3.Distance(Flat3(pos), Flat3(_target.transform.position));
 
-        var seenCount = Count(_seenBy);
-        var litCount = Count(_litBy);
+        var seenCount = Count(_seenBy, players);
+        var litCount = Count(_litBy, players);
         var seen = seenCount > 0;
         _seenNow = seen;
         var state = _e.State;
@@ -789,10 +789,11 @@ internal sealed class LocustDirector : MonoBehaviour
         }
     }
 
-    static int Count(Dictionary<int, bool> d)
+    // Only reports from players still alive in the level count, so one who left or died drops out.
+    static int Count(Dictionary<int, bool> d, List<PlayerAvatar> players)
     {
         var n = 0;
-        foreach (var v in d.Values) if (v) n++;
+        foreach (var p in players) if (d.TryGetValue(ViewId(p), out var v) && v) n++;
         return n;
     }
 
