@@ -405,6 +405,8 @@ namespace TheLocust
 
             // --- slow tilt when it locks on ---
             _tiltTimer -= dt;
+            // A flinch's tilt ends with its timer in the states that level the head.
+            if (_tiltTimer <= 0f && State is LocustState.Peek or LocustState.Under) _tiltGoal = 0f;
             if (_tiltTimer <= 0f && State != LocustState.Peek && State != LocustState.Kill &&
                 State != LocustState.Stare && State != LocustState.Under)
             {
