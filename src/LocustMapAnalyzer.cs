@@ -260,7 +260,7 @@ internal static class LocustMapAnalyzer
         {
             // Thinned out by a cheap spatial hash; the light is sampled just below the ceiling.
             if ((int)(p.x * 7f + p.z * 3f) % 3 == 0)
-                Add(up.point, p, up.normal, LurkNodeType.CeilingAnchor, dark = Dark(up.point + Vector3.down * 0.5f, lights, mask));
+                Add(up.point, p, up.normal, LurkNodeType.CeilingAnchor, Dark(up.point + Vector3.down * 0.5f, lights, mask));
         }
 
         // --- Doorframe peek: a wall or two around the body, next to a level door ---
