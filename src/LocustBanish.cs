@@ -242,7 +242,9 @@ internal static class LocustBanish
             yield return null;
             t += Time.deltaTime;
         }
-        // Destroying the root removes every disc, beam, chain and the light.
+        // Destroying the root removes every disc, beam, chain and the light; their materials
+        // outlive them unless destroyed too.
+        foreach (var r in root.GetComponentsInChildren<Renderer>()) Object.Destroy(r.material);
         Object.Destroy(root);
     }
 }

@@ -128,7 +128,8 @@ internal sealed class LocustFX : MonoBehaviour
             }
             yield return null;
         }
-        foreach (var r in parts) if (r != null) Destroy(r.gameObject);
+        // Each quad's own material outlives it unless destroyed too.
+        foreach (var r in parts) if (r != null) { Destroy(r.material); Destroy(r.gameObject); }
     }
 
     /// <summary>
