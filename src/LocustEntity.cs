@@ -290,6 +290,9 @@ namespace TheLocust
 
         private void Sample(float dt)
         {
+            // Rotations go back to rest every frame, so the look, tilt, twitch, duck and flinch
+            // turns of bones that no track drives (all of them on the fallback) never pile up.
+            foreach (var kv in _restRot) kv.Key.localRotation = kv.Value;
             if (_clip == null) return;
             _time += dt * _speed;
             // Looping clips wrap around, while one-shot clips hold their last frame.
