@@ -125,8 +125,8 @@ internal sealed class LocustDirector : MonoBehaviour
         // Each hit adds 30 aggression, capped at 100.
         _aggr = Mathf.Min(100f, _aggr + 30f);
         // anger points at whoever was last holding the thing that hit it
-        var pot = rb.GetComponent<PhysGrabObject>();
-        var by = pot != null ? LastGrabber(pot) : null;
+        var grab = rb.GetComponent<PhysGrabObject>();
+        var by = grab != null ? LastGrabber(grab) : null;
         if (by != null && Alive().Contains(by)) _target = by;
     }
 
@@ -495,8 +495,8 @@ internal sealed class LocustDirector : MonoBehaviour
         // A respawn only centres on the target if that player is still alive.
         var target = near && _target != null && players.Contains(_target) ? _target : null;
 
-        var lit = new List<Vector3>();
-        var dark = new List<Vector3>();
+        var hidden = new List<Vector3>();
+        var visible = new List<Vector3>();
         var mask = (int)SemiFunc.LayerMaskGetVisionObstruct();
         foreach (var candidate in _points)
         {
@@ -514,12 +514,12 @@ internal sealed class LocustDirector : MonoBehaviour
                 seenHere |= !Physics.Linecast(Head(p), candidate + Vector3.up * 1.5f, mask, QueryTriggerInteraction.Ignore);
             }
             if (closest < minDist || closest > maxDist) continue;
-            (seenHere ? dark : lit).Add(candidate);
+            (seenHere ? visible : hidden).Add(candidate);
         }
 
         // Prefer somewhere properly out of sight, but fall back to a visible spot
         // rather than falling back to nothing.
-        var pool = lit.Count > 0 ? lit : dark;
+        var pool = hidden.Count > 0 ? hidden : visible;
         // A respawn that finds nothing near the target retries once with the wider fresh-spawn
         // ranges. That call passes near as false, so it cannot recurse again.
         if (pool.Count == 0 && near) return SpawnPoint(players, false, out pos);
@@ -945,14 +945,14 @@ internal sealed class LocustDirector : MonoBehaviour
             DoorBehind(players);
         }
 
-        var apart = false;
+        var together = false;
         foreach (var a in players)
             foreach (var b in players)
-                if (a != b && Vector3.Distance(a.transform.position, b.transform.position) < 10f) apart = true;
+                if (a != b && Vector3.Distance(a.transform.position, b.transform.position) < 10f) together = true;
         // Grows while any two players stand within 10 m of each other, or while only one is alive.
         // It resets once everyone is spread out. A lure needs 10 s of it and the lure timer run
         // out.
-        _groupTime = apart || players.Count == 1 ? _groupTime + dt : 0f;
+        _groupTime = together || players.Count == 1 ? _groupTime + dt : 0f;
 
         _lureTimer -= dt;
         if (_groupTime < 10f || _lureTimer > 0f) return false;
@@ -1089,8 +1089,8 @@ internal sealed class LocustDirector : MonoBehaviour
         if (!Physics.Linecast(from, eye, mask, QueryTriggerInteraction.Ignore)) return true;
         // The tiny forward term stops LookRotation getting a zero vector when the eye is straight
         // above.
-        var qq = Quaternion.LookRotation(Flat(eye - from) + Vector3.forward * .001f);
-        var side = qq * Vector3.right * .6f;
+        var rot = Quaternion.LookRotation(Flat(eye - from) + Vector3.forward * .001f);
+        var side = rot * Vector3.right * .6f;
         return !Physics.Linecast(from + side, eye, mask, QueryTriggerInteraction.Ignore)
             || !Physics.Linecast(from - side, eye, mask, QueryTriggerInteraction.Ignore);
     }
@@ -1128,14 +1128,14 @@ internal sealed class LocustDirector : MonoBehaviour
         var mask = VisionMask;
 
         // Doors near the target's level and path.
-        var own = new List<Vector3>();
+        var doors = new List<Vector3>();
         foreach (var h in FindObjectsByType<PhysGrabHinge>(FindObjectsSortMode.None))
         {
             if (h == null || Mathf.Abs(h.transform.position.y - body.y) >= 3f || Vector3.Distance(h.transform.position, predicted) >= 28f) continue;
-            own.Add(h.transform.position);
+            doors.Add(h.transform.position);
         }
 
-        var spots = new List<Vector3>(own);
+        var spots = new List<Vector3>(doors);
         foreach (var p in _points)
         {
             var dpl = Vector3.Distance(p, predicted);
@@ -1170,7 +1170,7 @@ internal sealed class LocustDirector : MonoBehaviour
                 // ahead of where they are walking
                 if (Vector3.Dot(Flat(p - body).normalized, vel) > .4f) s -= 3f;
             }
-            foreach (var v in own)
+            foreach (var v in doors)
                 if (Vector3.Distance(v, p) < 2.2f) { s -= 4f; break; }
             // walls close around it
             for (var e = 0; e < 6; e++)
@@ -1689,13 +1689,13 @@ internal sealed class LocustDirector : MonoBehaviour
     {
         var mask = SemiFunc.LayerMaskGetVisionObstruct();
         var players = Alive();
-        var mine = _target.transform.position;
+        var target = _target.transform.position;
         for (var tries = 0; tries < 40; tries++)
         {
-            var p = mine + Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f) * Vector3.forward
+            var p = target + Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f) * Vector3.forward
                 * UnityEngine.Random.Range(6f, 16f);
             if (!NavMesh.SamplePosition(p, out var nav, 2.5f, NavMesh.AllAreas)) continue;
-            if (Mathf.Abs(nav.position.y - mine.y) > 2.5f) continue;
+            if (Mathf.Abs(nav.position.y - target.y) > 2.5f) continue;
             if (Watched(players, nav.position)) continue;
 
             for (var dir = 0; dir < 8; dir++)
