@@ -125,12 +125,12 @@ internal static class LocustMapAnalyzer
             var id = (where + " " + c.name).ToLowerInvariant();
             // Any Skip match rejects the clip outright, however many Good words it also contains.
             foreach (var s in Skip) if (id.Contains(s)) return;
-            float s2 = 1f;
+            float worth = 1f;
             // Each Good word adds 3: an id containing both "clown" and "horn" scores 1 + 3 + 3 =
             // 7.
-            foreach (var g in Good) if (id.Contains(g)) s2 += 3f;
+            foreach (var g in Good) if (id.Contains(g)) worth += 3f;
             // A clip reached from several places keeps its highest score.
-            score[c] = Mathf.Max(score.TryGetValue(c, out var o) ? o : 0f, s2);
+            score[c] = Mathf.Max(score.TryGetValue(c, out var o) ? o : 0f, worth);
         }
 
         // Candidate objects: every valuable in the level, plus anything Trap-ish, and the valuables' children.
@@ -180,8 +180,8 @@ internal static class LocustMapAnalyzer
         }
 
         foreach (var o in objs)
-            foreach (var mb in o.GetComponentsInChildren<AudioSource>(true))
-                Take(mb.clip, mb.gameObject.name);
+            foreach (var src in o.GetComponentsInChildren<AudioSource>(true))
+                Take(src.clip, src.gameObject.name);
 
         var list = new List<KeyValuePair<AudioClip, float>>(score);
         // Highest score first; equal scores come out in no defined order.
@@ -209,7 +209,7 @@ internal static class LocustMapAnalyzer
     {
         // Each visible light adds intensity × linear falloff: intensity 1 at three quarters of its
         // range adds 0.25, giving darkness 0.75; intensity 2 at half range already gives 0.
-        var dim = 0f;
+        var lit = 0f;
         foreach (var l in lights)
         {
             if (l == null) continue;
@@ -219,30 +219,30 @@ internal static class LocustMapAnalyzer
             if (l.type == LightType.Spot && Vector3.Angle(l.transform.forward, p - lp) > l.spotAngle * 0.5f) continue;
             // A light blocked by vision-obstructing geometry contributes nothing.
             if (Physics.Linecast(lp, p, mask, QueryTriggerInteraction.Ignore)) continue;
-            dim += l.intensity * (1f - d / l.range);
+            lit += l.intensity * (1f - d / l.range);
         }
-        return Mathf.Clamp01(1f - dim);
+        return Mathf.Clamp01(1f - lit);
     }
 
     private static void Classify(Vector3 p, int mask, List<Light> lights, List<Vector3> doors)
     {
         // How much the body would be exposed standing here?
         var eye = p + Vector3.up * 1.2f;
-        // open[i] is set for each direction where a near-vertical surface (|normal.y| < 0.4) lies
+        // walled[i] is set for each direction where a near-vertical surface (|normal.y| < 0.4) lies
         // within 1.3 units of eye height; walls counts them.
         var walls = 0;
-        var avgNormal = Vector3.zero;
+        var wallNormal = Vector3.zero;
         Vector3 firstWall = default;
-        var open = new bool[8];
+        var walled = new bool[8];
         for (var i = 0; i < 8; i++)
         {
             if (Physics.Raycast(eye, Dirs[i], out var h, 1.3f, mask, QueryTriggerInteraction.Ignore)
                 && Mathf.Abs(h.normal.y) < 0.4f)
             {
-                open[i] = true;
+                walled[i] = true;
                 walls++;
-                // avgNormal and firstWall come from the first wall hit only.
-                if (avgNormal == Vector3.zero) { avgNormal = h.normal; firstWall = h.point; }
+                // wallNormal and firstWall come from the first wall hit only.
+                if (wallNormal == Vector3.zero) { wallNormal = h.normal; firstWall = h.point; }
             }
         }
 
@@ -272,7 +272,7 @@ internal static class LocustMapAnalyzer
                 {
                     // The node faces horizontally toward the door; doors count only within 2 units
                     // in height and 0.8–2 units horizontally.
-                    Add(p, p, Flat(d - p).normalized, LurkNodeType.DoorframePeek, dark >= 0f ? dark : Darkness());
+                    Add(p, p, Flat(d - p).normalized, LurkNodeType.DoorframePeek, Darkness());
                     break;
                 }
         }
@@ -282,7 +282,7 @@ internal static class LocustMapAnalyzer
         {
             // walls ≤ 6 leaves at least two directions with no hit; their sum gives the facing.
             var sum = Vector3.zero;
-            for (var i = 0; i < 8; i++) if (!open[i]) sum += Dirs[i];
+            for (var i = 0; i < 8; i++) if (!walled[i]) sum += Dirs[i];
             Add(p, p, sum.normalized, LurkNodeType.DeepCover, Darkness());
         }
 
@@ -292,7 +292,7 @@ internal static class LocustMapAnalyzer
             // Only cardinal directions without a wall are tried; no floor within 4 units down from
             // 0.5 above the edge counts as a drop.
             var offEdge = p + Dirs[i] * 1.2f;
-            if (open[i]) continue;
+            if (walled[i]) continue;
             if (!Physics.Raycast(offEdge + Vector3.up * 0.5f, Vector3.down, 4f, mask, QueryTriggerInteraction.Ignore))
             {
                 // Cling to the pit's own wall below the edge.
@@ -311,10 +311,10 @@ internal static class LocustMapAnalyzer
         {
             // firstWall is at eye height (floor + 1.2), so the perch sits min(headroom − 0.4, 3.4)
             // above the floor: headroom 3.6 puts it at 3.2, anything from 3.8 up at 3.4.
-            var perchPos = firstWall + Vector3.up * (Mathf.Min(headroom - 0.4f, 3.4f) - 1.2f) + avgNormal * 0.05f;
+            var perchPos = firstWall + Vector3.up * (Mathf.Min(headroom - 0.4f, 3.4f) - 1.2f) + wallNormal * 0.05f;
             // A surface within 0.5 above a point 0.4 out from the wall rejects the perch.
-            if (!Physics.Raycast(perchPos + avgNormal * 0.4f, Vector3.up, 0.5f, mask, QueryTriggerInteraction.Ignore))
-                Add(perchPos, p, avgNormal, LurkNodeType.WallPerch, Dark(perchPos, lights, mask));
+            if (!Physics.Raycast(perchPos + wallNormal * 0.4f, Vector3.up, 0.5f, mask, QueryTriggerInteraction.Ignore))
+                Add(perchPos, p, wallNormal, LurkNodeType.WallPerch, Dark(perchPos, lights, mask));
         }
     }
 
