@@ -565,7 +565,7 @@ internal sealed class LocustDirector : MonoBehaviour
 
         var pos = _e.transform.position;
         TrackPlayers(players, pos, dt);
-        var distXZ = Vector3.Distance(Flat3(pos), Flat3(_target.transform.position));
+        var distXZ = Vector3.Distance(Flat(pos), Flat(_target.transform.position));
 
         var seenCount = Count(_seenBy, players);
         var litCount = Count(_litBy, players);
@@ -580,7 +580,7 @@ internal sealed class LocustDirector : MonoBehaviour
         {
             // Banishing is final for the level, since _active is already false. The huge cooldown
             // only keeps the state Hidden.
-            if (_stateTime > 5.2f) Vanish(99999f);
+            if (_stateTime > LocustBanish.Duration) Vanish(99999f);
             return;
         }
         _stare = seen ? _stare + dt : 0f;
@@ -1673,7 +1673,7 @@ internal sealed class LocustDirector : MonoBehaviour
 
         // Heard, not seen. Mostly ordinary; nastier when aggressive or now and then.
         var nasty = _aggr > 45f || UnityEngine.Random.value < .2f;
-        var line = nasty ? UnityEngine.Random.Range(12, LocustVoice.Lines.Length) : UnityEngine.Random.Range(0, 12);
+        var line = nasty ? UnityEngine.Random.Range(LocustVoice.Normal, LocustVoice.Lines.Length) : UnityEngine.Random.Range(0, LocustVoice.Normal);
         // Address someone other than the target when there is one.
         var others = players.FindAll(p => p != _target);
         var who = others.Count > 0
@@ -1743,7 +1743,7 @@ internal sealed class LocustDirector : MonoBehaviour
             case 0: // walk over
                 if (seen) { Enter(LocustState.Stare); return; }
                 MoveTo(_underNav, Glide(2.2f));
-                if (Vector3.Distance(Flat3(self.position), Flat3(_underNav)) < 0.7f
+                if (Vector3.Distance(Flat(self.position), Flat(_underNav)) < 0.7f
                     || (_stateTime > 1f && Arrived()))
                 {
                     Stop();
@@ -1811,5 +1811,4 @@ internal sealed class LocustDirector : MonoBehaviour
     }
 
     static Vector3 Flat(Vector3 v) { v.y = 0f; return v; }
-    static Vector3 Flat3(Vector3 v) => new(v.x, 0f, v.z);
 }
