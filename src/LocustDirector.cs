@@ -283,7 +283,7 @@ internal sealed class LocustDirector : MonoBehaviour
 
     static int ViewId(PlayerAvatar p) => (p != null && p.photonView != null) ? p.photonView.ViewID : -1;
 
-    static int VisionMask => (int)SemiFunc.LayerMaskGetVisionObstruct() | LayerMask.GetMask("HideTriggers");
+    static int VisionMask => SemiFunc.LayerMaskGetVisionObstruct() | LayerMask.GetMask("HideTriggers");
 
     void SenseLocal()
     {
@@ -497,7 +497,7 @@ internal sealed class LocustDirector : MonoBehaviour
 
         var hidden = new List<Vector3>();
         var visible = new List<Vector3>();
-        var mask = (int)SemiFunc.LayerMaskGetVisionObstruct();
+        var mask = SemiFunc.LayerMaskGetVisionObstruct();
         foreach (var candidate in _points)
         {
             var closest = target != null
@@ -880,7 +880,7 @@ internal sealed class LocustDirector : MonoBehaviour
             if (o == p || Vector3.Distance(o.transform.position, p.transform.position) >= 18f) continue;
             // Linecast returns true when blocked. One nearby player with a clear head-to-head line
             // is enough to make the target not a straggler.
-            if (!Physics.Linecast(Head(o), Head(p), (int)mask, QueryTriggerInteraction.Ignore)) return false;
+            if (!Physics.Linecast(Head(o), Head(p), mask, QueryTriggerInteraction.Ignore)) return false;
         }
         return true;
     }
@@ -1061,7 +1061,7 @@ internal sealed class LocustDirector : MonoBehaviour
             // Lure spots are 12 to 22 m from the group's centre and within 2.5 m of its height.
             if (d < 12f || d > 22f || Mathf.Abs(p.y - centroid.y) > 2.5f) continue;
             var seen = false;
-            foreach (var pl in players) seen |= !Physics.Linecast(Head(pl), head, (int)mask, QueryTriggerInteraction.Ignore);
+            foreach (var pl in players) seen |= !Physics.Linecast(Head(pl), head, mask, QueryTriggerInteraction.Ignore);
             if (seen) continue;
 
             // Enter comes first for the same reason as in Slip: it clears the goal and the pending
@@ -1198,8 +1198,8 @@ internal sealed class LocustDirector : MonoBehaviour
             if (!NavMesh.SamplePosition(cand, out var hit, 1.5f, NavMesh.AllAreas)) continue;
             var p = hit.position;
             // Both the head-height line at 2.45 m and the mid-body line at 1.2 m must be blocked.
-            if (!Physics.Linecast(eye, p + Vector3.up * 2.45f, (int)mask, QueryTriggerInteraction.Ignore)
-                || !Physics.Linecast(eye, p + Vector3.up * 1.2f, (int)mask, QueryTriggerInteraction.Ignore)) continue;
+            if (!Physics.Linecast(eye, p + Vector3.up * 2.45f, mask, QueryTriggerInteraction.Ignore)
+                || !Physics.Linecast(eye, p + Vector3.up * 1.2f, mask, QueryTriggerInteraction.Ignore)) continue;
             // Lower is better. Heading straight away from the player is worth 2 m of extra
             // distance.
             var score = Vector3.Distance(p, mypos) - 2f * Vector3.Dot(dir, away);
@@ -1319,7 +1319,7 @@ internal sealed class LocustDirector : MonoBehaviour
         {
             var d = Vector3.Distance(p, around);
             if (d < min || d > max) continue;
-            if (!Physics.Linecast(eye, p + Vector3.up * 1.6f, (int)SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore)) continue;
+            if (!Physics.Linecast(eye, p + Vector3.up * 1.6f, SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore)) continue;
             var score = Vector3.Distance(p, _e.transform.position) + UnityEngine.Random.Range(0f, 6f);
             if (score >= bestScore) continue;
             bestScore = score;
@@ -1336,12 +1336,12 @@ internal sealed class LocustDirector : MonoBehaviour
         // Head and shoulders height.
         var from = _e.transform.position + Vector3.up * 2.55f;
         var mask = SemiFunc.LayerMaskGetVisionObstruct();
-        if (!Physics.Linecast(from, eye, (int)mask, QueryTriggerInteraction.Ignore)) return false;
+        if (!Physics.Linecast(from, eye, mask, QueryTriggerInteraction.Ignore)) return false;
 
         var rot = Quaternion.LookRotation(Flat(eye - from));
         // The point 0.75 m to its left must see the target while the head stays hidden.
         var exposed = from - rot * Vector3.right * 0.75f;
-        if (Physics.Linecast(exposed, eye, (int)mask, QueryTriggerInteraction.Ignore)) return false;
+        if (Physics.Linecast(exposed, eye, mask, QueryTriggerInteraction.Ignore)) return false;
 
         _e.transform.rotation = rot;
         return true;
@@ -1705,12 +1705,12 @@ internal sealed class LocustDirector : MonoBehaviour
                 for (var step = 0.7f; step <= 1.5f; step += .4f)
                 {
                     if (!Physics.Raycast(nav.position + heading * step + Vector3.up * 0.3f, Vector3.down,
-                            out var floor, .6f, (int)mask, QueryTriggerInteraction.Ignore)) break;
+                            out var floor, .6f, mask, QueryTriggerInteraction.Ignore)) break;
                     // sloping floor is no good
                     if (Mathf.Abs(floor.point.y - nav.position.y) > .2f) break;
                     // The lid must be 0.3 to 1.05 m above the floor: low enough to hide under,
                     // high enough to fit.
-                    if (!Physics.Raycast(floor.point + Vector3.up * .05f, Vector3.up, out var lid, 1.05f, (int)mask, QueryTriggerInteraction.Ignore) || lid.distance < .3f) continue;
+                    if (!Physics.Raycast(floor.point + Vector3.up * .05f, Vector3.up, out var lid, 1.05f, mask, QueryTriggerInteraction.Ignore) || lid.distance < .3f) continue;
                     // Something tall above is a wall or a floor, not furniture.
                     if (lid.collider.bounds.size.y > 2.5f) continue;
 
@@ -1718,7 +1718,7 @@ internal sealed class LocustDirector : MonoBehaviour
                     var feet = floor.point + Vector3.up * .2f;
                     var head = feet + heading * 1.4f;
                     // A 0.14 m capsule 1.4 m long along the heading must be free of obstacles.
-                    if (Physics.CheckCapsule(feet, head, .14f, (int)mask, QueryTriggerInteraction.Ignore)) continue;
+                    if (Physics.CheckCapsule(feet, head, .14f, mask, QueryTriggerInteraction.Ignore)) continue;
                     _underNav = nav.position;
                     // Laid along the heading, under the lid
                     _underBody = floor.point + Vector3.up * .18f + heading * 1.9f;

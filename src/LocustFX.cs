@@ -88,7 +88,7 @@ internal sealed class LocustFX : MonoBehaviour
         var lights = new List<Light>();
         foreach (var l in FindObjectsByType<Light>(FindObjectsSortMode.None))
             if (l.enabled) lights.Add(l);
-        return 1f - LocustMapAnalyzer.Dark(p, lights, (int)SemiFunc.LayerMaskGetVisionObstruct());
+        return 1f - LocustMapAnalyzer.Dark(p, lights, SemiFunc.LayerMaskGetVisionObstruct());
     }
 
     public static void Smoke(Vector3 pos, float size) =>

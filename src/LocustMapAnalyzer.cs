@@ -63,7 +63,7 @@ internal static class LocustMapAnalyzer
         // Widens x and z only; probes sit at the floor heights, so y needs no margin.
         bounds.Expand(new Vector3(16, 0, 16));
 
-        var mask = (int)SemiFunc.LayerMaskGetVisionObstruct();
+        var mask = SemiFunc.LayerMaskGetVisionObstruct();
         var seen = new HashSet<Vector3Int>(); // voxel-dedupe
         var budget = 0;
         var doors = new List<Vector3>();
