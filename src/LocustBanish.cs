@@ -11,7 +11,7 @@ internal static class LocustBanish
     /// Fade-out starts at 4.4s and lasts 0.8s, so alpha reaches zero exactly at Duration.
     /// </summary>
     public const float Duration = 5.2f;
-    private static Shader _add;
+    private static Shader _additive;
     private static Texture2D _chain;
     private static readonly Color Gold = new Color(1f, 0.72f, 0.22f);
     private static readonly Color Pale = new Color(1f, 0.92f, 0.6f);
@@ -47,11 +47,11 @@ internal static class LocustBanish
     {
         // The shader is looked up once and cached, falling back through additive shaders to
         // Sprites/Default.
-        if (_add == null)
-            _add = Shader.Find("Legacy Shaders/Particles/Additive")
+        if (_additive == null)
+            _additive = Shader.Find("Legacy Shaders/Particles/Additive")
                    ?? Shader.Find("Particles/Additive") ?? Shader.Find("Sprites/Default");
         // Queue 3100 draws after the default transparent queue (3000).
-        var m = new Material(_add) { mainTexture = tex, renderQueue = 3100 };
+        var m = new Material(_additive) { mainTexture = tex, renderQueue = 3100 };
         if (m.HasProperty("_TintColor")) m.SetColor("_TintColor", c * 0.6f);
         m.color = c;
         return m;
