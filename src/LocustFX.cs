@@ -1,5 +1,4 @@
 using System.Collections;
-using System.Collections.Generic;
 using UnityEngine;
 
 namespace TheLocust;
@@ -81,14 +80,11 @@ internal sealed class LocustFX : MonoBehaviour
     }
 
     /// <summary>
-    /// 0 dark to 1 lit, from the level's enabled lights; the same light model as the map scan.
+    /// 0 dark to 1 lit, from the same lights and light model as the map scan.
     /// </summary>
     public static float Brightness(Vector3 p)
     {
-        var lights = new List<Light>();
-        foreach (var l in FindObjectsByType<Light>(FindObjectsSortMode.None))
-            if (l.enabled) lights.Add(l);
-        return 1f - LocustMapAnalyzer.Dark(p, lights, SemiFunc.LayerMaskGetVisionObstruct());
+        return 1f - LocustMapAnalyzer.Dark(p, LocustMapAnalyzer.Lights(), SemiFunc.LayerMaskGetVisionObstruct());
     }
 
     public static void Smoke(Vector3 pos, float size) =>

@@ -47,9 +47,7 @@ internal static class LocustMapAnalyzer
         var t0 = Time.realtimeSinceStartup;
 
         // Precompute lights once — the per-node probe is the expensive part.
-        var lights = new List<Light>();
-        foreach (var l in Object.FindObjectsByType<Light>(FindObjectsSortMode.None))
-            if (l.enabled && (l.type == LightType.Spot || l.type == LightType.Point) && l.range > 0) lights.Add(l);
+        var lights = Lights();
 
         var bounds = new Bounds(levelPoints[0], Vector3.zero);
         var floors = new List<float>();
@@ -202,6 +200,15 @@ internal static class LocustMapAnalyzer
         var n = 0;
         foreach (var nd in Nodes) if (nd.Type == t) n++;
         return n;
+    }
+
+    /// The enabled spot and point lights with a range, the only ones Dark models.
+    internal static List<Light> Lights()
+    {
+        var lights = new List<Light>();
+        foreach (var l in Object.FindObjectsByType<Light>(FindObjectsSortMode.None))
+            if (l.enabled && (l.type == LightType.Spot || l.type == LightType.Point) && l.range > 0) lights.Add(l);
+        return lights;
     }
 
     /// 1 = hard dark, 0 = fully lit. Spot lights only count inside their cone.
